@@ -11,15 +11,20 @@ namespace GarreMex.Desktop
         static void Main(string[] args)
         {
             var baseUri = new Uri("https://vu-community.example");
-            var kiosk = false;
-            bool forceUpdater = false;
+            var local = false;
+            bool smoke = false;
+            for (var i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--local" && i + 1 < args.Length) { baseUri = new Uri(args[++i]); local = true; }
+                else if (args[i] == "--smoke") smoke = true;
+            }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Hashing scheme, host and port gives each site its own data folder and mutex.
             var profileKey = Vault.Digest(baseUri.GetLeftPart(UriPartial.Authority)).Substring(0, 20);
             var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarreMex", "Community Desktop", profileKey);
             var updates = new WindowsUpdates(baseUri, dataFolder);
-            if (!forceUpdater && updates.OpenInstalled()) return;
+            if (!smoke && updates.OpenInstalled()) return;
             var updateInstalled = false;
             // One mutex per site key, so windows for different sites can be open together.
             using (var once = new Mutex(false, "Local\\GarreMex-" + profileKey))
@@ -38,7 +43,7 @@ namespace GarreMex.Desktop
                 // valid.
                 try
                 {
-                    using (var window = new WorkspaceWindow(baseUri, dataFolder, kiosk, forceUpdater, updates))
+                    using (var window = new WorkspaceWindow(baseUri, dataFolder, local, smoke, updates))
                     {
                         Application.Run(window);
                         updateInstalled = window.UpdateInstalled;

@@ -119,17 +119,20 @@ namespace GarreMex.Desktop.Tests
         private readonly string folder;
         private Process process;
         internal readonly int Port = Workspace.FreePort();
-        internal readonly StringBuilder Log = new StringBuilder();
+        private readonly StringBuilder log = new StringBuilder();
 
         internal Site(string folder = null) { this.folder = folder; Start(); }
 
         internal Uri Origin { get { return new Uri("http://127.0.0.1:" + Port); } }
 
+        /// <summary>What the site logged: one line a request.</summary>
+        internal string Text { get { lock (log) return log.ToString(); } }
+
         internal void Start()
         {
             process = Process.Start(new ProcessStartInfo("python3", "\"" + Script + "\" " + Port + (folder == null ? "" : " \"" + folder + "\"")) {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            process.ErrorDataReceived += (s, e) => { lock (Log) Log.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             process.BeginErrorReadLine();
             Assert.StartsWith("serving", process.StandardOutput.ReadLine());
         }

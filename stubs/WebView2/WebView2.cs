@@ -169,10 +169,13 @@ namespace Microsoft.Web.WebView2.Core
             {
                 try
                 {
-                    using (var response = await Client.GetAsync(uri))
+                    // A browser never sends the fragment: it stays in Source unless a redirect moved the document.
+                    var address = new Uri(uri).GetLeftPart(UriPartial.Query);
+                    using (var response = await Client.GetAsync(address))
                     {
                         status = (int)response.StatusCode;
-                        document = response.RequestMessage.RequestUri.AbsoluteUri;
+                        var reached = response.RequestMessage.RequestUri.AbsoluteUri;
+                        if (reached != address) document = reached;
                     }
                 }
                 catch (Exception error) when (error is HttpRequestException || error is TaskCanceledException)
