@@ -15,6 +15,7 @@ namespace GarreMex.Desktop.Tests
     /// <summary>
     /// A WorkspaceWindow joined as Program joins it and shown on the tests' one UI thread. The page is played
     /// through the WebView2 stand-in's console: Type sends it a line, Wait finds the next line it printed.
+    /// xunit.runner.json turns shadow copying off: with it, Mono ended the window's message loop at once.
     /// </summary>
     internal sealed class Workspace : IDisposable
     {
