@@ -5,10 +5,11 @@ python3 serve.py PORT [FOLDER] serves on 127.0.0.1: /api/community/session answe
 and /qa are small pages, and whatever else FOLDER (this script's folder by default) holds is served as it is."""
 import functools, http.server, os, sys
 
+COMMUNITY = ("text/html; charset=utf-8", b"<!doctype html><title>V.U. Community</title><h1>Community</h1>")
 PAGES = {
     "/api/community/session": ("application/json", b'{"signedIn":false}'),
-    "/community": ("text/html; charset=utf-8", b"<!doctype html><title>V.U. Community</title><h1>Community</h1>"),
-    "/community/": ("text/html; charset=utf-8", b"<!doctype html><title>V.U. Community</title><h1>Community</h1>"),
+    "/community": COMMUNITY,
+    "/community/": COMMUNITY,
     "/qa": ("text/html; charset=utf-8", b"<!doctype html><title>V.U. Community QA</title><h1>QA</h1>"),
 }
 
