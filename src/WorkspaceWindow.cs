@@ -313,7 +313,8 @@ namespace GarreMex.Desktop
         private async Task CheckConnection(bool report)
         {
             // While forced is set no probe runs, so the Reconnect click clears forced before
-            // calling this. A call made during a running probe returns at once without a result.
+            // calling this. A call made during a running probe returns at once without a result,
+            // and a probe that finishes after Work offline was clicked leaves the app offline.
             if (!initialized || probing || forced) return;
             probing = true;
             try
@@ -323,7 +324,7 @@ namespace GarreMex.Desktop
                     System.Net.Http.Headers.MediaTypeHeaderValue content = response.Content.Headers.ContentType;
                     // Only a 2xx JSON reply counts as online. Redirects are not followed, so a 3xx
                     // or an HTML portal page both mean offline.
-                    bool available = response.IsSuccessStatusCode && content != null && content.MediaType == "application/json";
+                    bool available = !forced && response.IsSuccessStatusCode && content != null && content.MediaType == "application/json";
                     SetOffline(!available);
                     if (report && available) Send(new { command = "sync" });
                     if (report && !available) status.Text = "Offline · the site is unavailable";

@@ -55,24 +55,13 @@ namespace GarreMex.Desktop.Tests
         [Fact]
         public void OnlyAJsonReplyFromTheSessionApiCountsAsOnline()
         {
-            var port = Workspace.FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Task.Run(() => {
-                while (listener.IsListening)
-                    try { var context = listener.GetContext(); context.Response.ContentType = "text/html"; context.Response.Close(); }
-                    catch (Exception) { return; }
-            });
-            try
+            var origin = Workspace.ClosedOrigin();
+            using (Listen(origin, context => { context.Response.ContentType = "text/html"; context.Response.Close(); }))
+            using (var page = new Workspace(origin))
             {
-                using (var page = new Workspace(new Uri("http://127.0.0.1:" + port)))
-                {
-                    page.Wait("200 " + page.Url(Login));
-                    Assert.Equal("Offline · saved work stays here", page.Text(0));
-                }
+                page.Wait("200 " + page.Url(Login));
+                Assert.Equal("Offline · saved work stays here", page.Text(0));
             }
-            finally { listener.Close(); }
         }
 
         [Fact]
@@ -95,6 +84,34 @@ namespace GarreMex.Desktop.Tests
                 page.Wait(WentOffline);
                 page.Click(2);
                 page.Until(() => page.Text(0) == "Offline · the site is unreachable", "the reason in the status");
+                Assert.Equal("Reconnect", page.Text(2));
+            }
+        }
+
+        [Fact]
+        public void AProbeThatFinishesAfterWorkOfflineLeavesTheAppOffline()
+        {
+            var origin = Workspace.ClosedOrigin();
+            var asked = new ManualResetEventSlim();
+            var answer = new ManualResetEventSlim(true);
+            using (Listen(origin, context => {
+                var session = context.Request.Url.AbsolutePath == "/api/community/session";
+                if (session) { asked.Set(); answer.Wait(); }
+                context.Response.ContentType = session ? "application/json" : "text/html";
+                context.Response.Close();
+            }))
+            using (var page = new Workspace(origin))
+            {
+                page.Wait("200 " + page.Url(Login));
+                Assert.Equal("Online", page.Text(0));
+                asked.Reset();
+                answer.Reset();
+                page.Type("{\"command\":\"unreachable\",\"id\":\"u\"}");
+                asked.Wait();
+                page.Click(2);
+                page.Wait(WentOffline);
+                answer.Set();
+                page.Wait("{\"id\":\"u\",\"result\":{\"offline\":true}}");
                 Assert.Equal("Reconnect", page.Text(2));
             }
         }
@@ -156,6 +173,20 @@ namespace GarreMex.Desktop.Tests
                 }
             }
             finally { Directory.Delete(folder, true); }
+        }
+
+        /// <summary>A site at origin that hands every request to answer, one at a time.</summary>
+        private static HttpListener Listen(Uri origin, Action<HttpListenerContext> answer)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(origin.AbsoluteUri);
+            listener.Start();
+            Task.Run(() => {
+                while (listener.IsListening)
+                    try { answer(listener.GetContext()); }
+                    catch (Exception) { return; }
+            });
+            return listener;
         }
     }
 }
