@@ -50,11 +50,11 @@ namespace GarreMex.Desktop
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            int darkMode = 1, square = 0;
+            int darkMode = 1, blackCaption = 0;
             // A non-zero HRESULT from attribute 20 falls back to attribute 19.
             if (DwmSetWindowAttribute(Handle, 20, ref darkMode, sizeof(int)) != 0)
                 DwmSetWindowAttribute(Handle, 19, ref darkMode, sizeof(int));
-            DwmSetWindowAttribute(Handle, 35, ref square, sizeof(int));
+            DwmSetWindowAttribute(Handle, 35, ref blackCaption, sizeof(int));
         }
 
         private sealed class ToolbarColors : ProfessionalColorTable
