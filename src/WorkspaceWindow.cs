@@ -182,7 +182,7 @@ namespace GarreMex.Desktop
                 core.Settings.AreBrowserAcceleratorKeysEnabled = false;
                 core.Settings.IsStatusBarEnabled = false;
                 core.Settings.AreHostObjectsAllowed = false;
-                core.NavigationStarting += new EventHandler<CoreWebView2NavigationStartingEventArgs>(OnNavigationStarting);
+                core.NavigationStarting += OnNavigationStarting;
                 core.NewWindowRequested += (s, e) => {
                     // Handled = true stops WebView2 from opening its own popup window. Same-origin
                     // targets load in this view instead, and offline requests are dropped.
