@@ -36,7 +36,7 @@ namespace GarreMex.Desktop
         /// <summary>
         /// Longer messages fail in Deserialize and are dropped by the catch in HandleMessage.
         /// </summary>
-        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 27262976 };
+        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 26 * 1024 * 1024 };
         private ZipArchive shell;
         private bool offline, forced, probing, initialized, navigated, restoringShell;
         private string lastRoute = "/community/#/login";
