@@ -60,17 +60,17 @@ namespace GarreMex.Desktop
         /// </summary>
         internal Release Parse(string envelope)
         {
-            var signature = json.Deserialize<Signed>(envelope);
-            if (signature == null) throw new InvalidDataException("Missing release signature.");
-            var payload = Convert.FromBase64String(signature.payload);
-            var asig = Convert.FromBase64String(signature.signature);
+            var signed = json.Deserialize<Signed>(envelope);
+            if (signed == null) throw new InvalidDataException("Missing release signature.");
+            var payload = Convert.FromBase64String(signed.payload);
+            var signature = Convert.FromBase64String(signed.signature);
             using (var key = new RSACryptoServiceProvider())
             {
                 key.PersistKeyInCsp = false;
                 key.ImportParameters(new RSAParameters {
                     Modulus = Convert.FromBase64String("n4zU9to8/9Yia2ObcuwrtA3pk4XGD8E7EGjndj63Er+RPu5V4QhHWeXoS+Z12YjMSDB77nSZr840h9LvDhYVnCyimLkjna3CUXXnpl6S8Yb2zgUWOi+ECh5tYR+L7/CbVvOWA5V11IcquyPqW3VAUumvHjJ8l+MXuUe7mHj/unol6zvL26ft5o8z+1Cj7TvWBPtT9eSRvabe4aFeqpbjj0X0QJqMHtgXIJXxf98a6mrZByWSAsvrJrZrvEZDMXDcCTZtyBxgP3m0ROHuC3j/K1pnMEwqtiOfuzPF7BHGvLmnqduIfwl7fZXxr03/S0gOGRvGCBhP9THECFFKKcK5Pvl6HqBbtYRdUfHJwm5S/lIm4btHGlZjE4hPBLNrGyQ+/EEYPkmpo5afBEpjG2nAHv2qVHpF11X18x1U1tRKUTzEQrt4V5SCOQaPensHFIBi3NV4Caq5MzPIhjqXAfWN1G1O0h7cqpeWbP57rwXePs7AMG7gu08Tvwz2NnOIQGqh"),
                     Exponent = Convert.FromBase64String("AQAB") });
-                if (!key.VerifyData(payload, "SHA256", asig))
+                if (!key.VerifyData(payload, "SHA256", signature))
                     throw new InvalidDataException("The release signature is invalid.");
             }
             var catalog = json.Deserialize<Releases>(Encoding.UTF8.GetString(payload));
